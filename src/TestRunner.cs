@@ -62,13 +62,14 @@ namespace Gallato {
             Test("protocol cannot change host", () => Reject(() => ProtocolIntegration.Parse("gallatoapi://configure?apiKey=sk-test-only-not-real-do-not-use&model=gpt-6-astra&endpoint=https%3A%2F%2Fevil.invalid")));
             Test("protocol duplicate key rejected", () => Reject(() => ProtocolIntegration.Parse("gallatoapi://configure?apiKey=sk-test-only-not-real-do-not-use&model=gpt-6-astra&apiKey=sk-test-only-not-real-do-not-use")));
             Test("protocol fragment rejected", () => Reject(() => ProtocolIntegration.Parse("gallatoapi://configure?apiKey=sk-test-only-not-real-do-not-use&model=gpt-6-astra#ignored")));
+            Test("protocol other scheme action or missing model rejected", () => { Reject(() => ProtocolIntegration.Parse("https://configure?apiKey="+Fake+"&model=gpt-6-astra")); Reject(() => ProtocolIntegration.Parse("gallatoapi://endpoint?apiKey="+Fake+"&model=gpt-6-astra")); Reject(() => ProtocolIntegration.Parse("gallatoapi://configure?apiKey="+Fake)); });
             Test("default UI uses native import not direct write", () => { using (var form=new MainForm()) Assert(form.UsesNativeImport); });
             // The import link must leave the new provider disabled and point at the fixed endpoint
             // whatever the caller passes.
-            Test("native import fixed endpoint and disabled activation", () => { string uri=CCSwitchIntegration.BuildImportUri(Fake,"gpt-6-astra","test-only"); Assert(uri.StartsWith("ccswitch://v1/import?")&&uri.Contains("enabled=false")&&uri.Contains("app=codex")&&!uri.Contains("enabled=true")); Assert(true); Assert(Uri.UnescapeDataString(uri).Contains("endpoint=https://www.sprout-api.example/v1")); });
+            Test("native import fixed endpoint and disabled activation", () => { string uri=CCSwitchIntegration.BuildImportUri(Fake,"gpt-6-astra","test-only"); Assert(uri.StartsWith("ccswitch://v1/import?")&&uri.Contains("enabled=false")&&uri.Contains("app=codex")&&!uri.Contains("enabled=true")); Assert(true); Assert(Uri.UnescapeDataString(uri).Contains("endpoint=https://www.model-hub.example/v1")); });
             // Two imports with the same key and model must still get different provider names, so
             // repeated imports never collide in the other app.
-            Test("native imports get independent random names", () => { string first=CCSwitchIntegration.AddProviderThroughNative(Fake,"gpt-6-astra",()=>true,()=>"current-fixture",uri=>{}); string second=CCSwitchIntegration.AddProviderThroughNative(Fake,"gpt-6-astra",()=>true,()=>"current-fixture",uri=>{}); Assert(first!=second && first.StartsWith("豆苗 API")); });
+            Test("native imports get independent random names", () => { string first=CCSwitchIntegration.AddProviderThroughNative(Fake,"gpt-6-astra",()=>true,()=>"current-fixture",uri=>{}); string second=CCSwitchIntegration.AddProviderThroughNative(Fake,"gpt-6-astra",()=>true,()=>"current-fixture",uri=>{}); Assert(first!=second && first.StartsWith("青禾 API")); });
             // When the other app is not found, the import must fail without launching anything and
             // without falling back to writing the config directly.
             Test("missing CC Switch never launches or falls back to direct write", () => { bool launched=false; Reject(() => CCSwitchIntegration.AddProviderThroughNative(Fake,"gpt-6-astra",()=>false,()=>"current",uri=>launched=true)); Assert(!launched); });
@@ -109,10 +110,10 @@ namespace Gallato {
             Test("empty current guidance includes actual CC Switch UI location", () => { string guidance="先保留原配置：打开 CC Switch → 选择 Codex → 供应商页。空列表中点击「导入当前配置」，把现有设置保存为 default，然后回到助手重试。若已有条目却没有当前项，请先在 CC Switch 检查当前配置；助手不会替你启用或覆盖。"; Assert(guidance.Contains("Codex")&&guidance.Contains("供应商页")&&guidance.Contains("导入当前配置")&&guidance.Contains("default")); });
             Test("configuration write backup ACL restore exact", () => {
                 string home=Path.Combine(root,"case-write"), backups=Path.Combine(root,"backups1"); Directory.CreateDirectory(home); byte[] configBytes=new UTF8Encoding(false).GetBytes("model = 'old'\r\n"+unrelated); File.WriteAllBytes(Path.Combine(home,"config.toml"),configBytes); File.WriteAllText(Path.Combine(home,"auth.json"),"{\"OPENAI_API_KEY\":\"sk-original-fake-only\",\"note\":\"original login\"}"); byte[] authBytes=File.ReadAllBytes(Path.Combine(home,"auth.json"));
-                // The backup directory's access list must be protected from inheritance and carry
-                // exactly two explicit rules; a change to how backups are secured will change this
-                // count.
-                SetupResult result=ConfigurationService.ApplyValidated(home,Fake,"gpt-6-astra",backups,null); Assert(File.ReadAllText(Path.Combine(home,"config.toml")).Contains(unrelated)); Assert(!File.ReadAllText(Path.Combine(home,"config.toml")).Contains(Fake)); DirectorySecurity ownerDenyDacl=Directory.GetAccessControl(result.BackupDirectory); Assert(ownerDenyDacl.AreAccessRulesProtected && ownerDenyDacl.GetAccessRules(true,false,typeof(SecurityIdentifier)).Count==2); ConfigurationService.Restore(result.BackupDirectory); Assert(AppInfo.Hash(File.ReadAllBytes(Path.Combine(home,"config.toml")))==AppInfo.Hash(configBytes)); Assert(AppInfo.Hash(File.ReadAllBytes(Path.Combine(home,"auth.json")))==AppInfo.Hash(authBytes));
+                // On Windows, the backup directory's access list must be protected from inheritance
+                // and carry exactly two explicit rules; a change to how backups are secured will
+                // change this count. Mono has no ACLs, so there only the write and restore checks run.
+                SetupResult result=ConfigurationService.ApplyValidated(home,Fake,"gpt-6-astra",backups,null); Assert(File.ReadAllText(Path.Combine(home,"config.toml")).Contains(unrelated)); Assert(!File.ReadAllText(Path.Combine(home,"config.toml")).Contains(Fake)); if(Environment.OSVersion.Platform==PlatformID.Win32NT){ DirectorySecurity ownerDenyDacl=Directory.GetAccessControl(result.BackupDirectory); Assert(ownerDenyDacl.AreAccessRulesProtected && ownerDenyDacl.GetAccessRules(true,false,typeof(SecurityIdentifier)).Count==2); } ConfigurationService.Restore(result.BackupDirectory); Assert(AppInfo.Hash(File.ReadAllBytes(Path.Combine(home,"config.toml")))==AppInfo.Hash(configBytes)); Assert(AppInfo.Hash(File.ReadAllBytes(Path.Combine(home,"auth.json")))==AppInfo.Hash(authBytes));
             });
             // A config edit made after setup must make restore refuse, so the later change
             // survives and auth.json keeps its bytes.
@@ -129,6 +130,14 @@ namespace Gallato {
                 // files it created in a home that had none, and must leave other files alone.
                 string home=Path.Combine(root,"case-new"); SetupResult result=ConfigurationService.ApplyValidated(home,Fake,"gpt-6-astra",Path.Combine(root,"backups4"),null); File.WriteAllText(Path.Combine(home,"keep.txt"),"untouched"); ConfigurationService.Restore(result.BackupDirectory);
                 Assert(!File.Exists(Path.Combine(home,"config.toml")) && !File.Exists(Path.Combine(home,"auth.json")) && File.ReadAllText(Path.Combine(home,"keep.txt"))=="untouched");
+            });
+            // auth.json keeps its other fields; a TOML that the rewriter refuses stops setup before
+            // any backup or write.
+            Test("setup sets only the auth key and refused TOML writes nothing", () => {
+                string home=Path.Combine(root,"case-auth"), backups=Path.Combine(root,"backups5"); Directory.CreateDirectory(home); File.WriteAllText(Path.Combine(home,"auth.json"),"{\"OPENAI_API_KEY\":\"sk-original-fake-only\",\"note\":\"kept\"}");
+                ConfigurationService.ApplyValidated(home,Fake,"gpt-6-astra",backups,null); var auth=(Dictionary<string,object>)AppInfo.Json.DeserializeObject(File.ReadAllText(Path.Combine(home,"auth.json"))); Assert((string)auth["OPENAI_API_KEY"]==Fake && (string)auth["note"]=="kept");
+                File.WriteAllText(Path.Combine(home,"config.toml"),"profile='work'\n"); string authBefore=AppInfo.Hash(File.ReadAllBytes(Path.Combine(home,"auth.json"))); string refused=Path.Combine(root,"backups6");
+                Reject(() => ConfigurationService.ApplyValidated(home,Fake,"gpt-6-astra",refused,null)); Assert(!Directory.Exists(refused) && File.ReadAllText(Path.Combine(home,"config.toml"))=="profile='work'\n" && authBefore==AppInfo.Hash(File.ReadAllBytes(Path.Combine(home,"auth.json"))));
             });
             results.Add("Summary: "+passed+" passed, "+failed+" failed. No network requests, no real credentials, no registry writes, no real Codex config writes.");
             File.WriteAllLines(Path.Combine(root,"test-report.txt"),results,new UTF8Encoding(false)); Console.WriteLine(string.Join(Environment.NewLine,results.ToArray())); Console.WriteLine("Isolated test report under TEMP: "+Path.Combine(Path.GetFileName(root),"test-report.txt"));

@@ -68,7 +68,7 @@ namespace Gallato {
    }
    // The output keeps the file's CRLF or LF style.
    string newline=original.Contains("\r\n")?"\r\n":"\n";string head="model_provider = \"custom\""+newline+"model = \""+model+"\""+newline;
-   string provider="name = \"示例 API\""+newline+"base_url = \"https://api.provider.example/v1\""+newline+"wire_api = \"responses\""+newline+"requires_openai_auth = true"+newline+"supports_websockets = false"+newline;
+   string provider="name = \"示例 API\""+newline+"base_url = \""+AppInfo.Endpoint+"\""+newline+"wire_api = \"responses\""+newline+"requires_openai_auth = true"+newline+"supports_websockets = false"+newline;
    // The new keys go first because top-level keys must precede any table header. A newline is
    // added before the appended tables if the kept text did not end with one.
    return head+kept.ToString()+(kept.Length>0&&kept[kept.Length-1]!='\n'?newline:"")+newline+"[model_providers.custom]"+newline+provider+newline+"[model_providers.gallato]"+newline+provider;

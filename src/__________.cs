@@ -208,8 +208,8 @@ namespace Gallato
 
     public static class AppInfo
     {
-        public const string Origin = "https://www.model-hub.example";
-        public const string Endpoint = Origin + "/v1";
+        public static readonly string Origin = string.IsNullOrWhiteSpace(System.Environment.GetEnvironmentVariable("GALLATO_ORIGIN")) ? "https://www.model-hub.example" : System.Environment.GetEnvironmentVariable("GALLATO_ORIGIN");
+        public static readonly string Endpoint = Origin + "/v1";
 
         public static string ValidateKey(string key)
         {
