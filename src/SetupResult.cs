@@ -1,0 +1,7 @@
+namespace Gallato
+{
+    public sealed class SetupResult
+    {
+        public string BackupDirectory { get; internal set; }
+    }
+}
