@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace Gallato
 {
     public static class ApiClient
@@ -68,7 +70,7 @@ namespace Gallato
                 }
                 // The list is deduplicated ordinally, "gpt-6-astra" is put first if present, and
                 // the rest are sorted ordinally so the order is stable across locales.
-                ids = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Distinct(ids, System.StringComparer.Ordinal), x => x == "gpt-6-astra" ? 0 : 1), x => x, System.StringComparer.Ordinal));
+                ids = ids.Distinct(System.StringComparer.Ordinal).OrderBy(x => x == "gpt-6-astra" ? 0 : 1).ThenBy(x => x, System.StringComparer.Ordinal).ToList();
                 if (ids.Count == 0) throw new SafeException("密钥有效，但没有发现可选的文本模型。请在青禾控制台检查模型权限。");
                 return ids;
             }
