@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 namespace Gallato {
  public static class TomlPreserver {
   private static SafeException Unsupported(){return new SafeException("原 TOML 使用了暂不支持的复杂写法。为保护技能、MCP 与权限配置，助手未改动任何内容；可改用 CC Switch 管理。");}
@@ -41,8 +38,8 @@ namespace Gallato {
   private static bool Alias(List<string> path){return path.Count>=2&&path[0]=="model_providers"&&(path[1]=="custom"||path[1]=="gallato");}
   private static string Scalar(string value){value=value.Trim();if(value.Length<2||value[0]!=value[value.Length-1]||(value[0]!='"'&&value[0]!='\''))throw Unsupported();return value.Substring(1,value.Length-2);}
   public static string Rewrite(string original,string model){
-   if(!AppInfo.IsTextModel(model))throw new SafeException("模型名称不合法。");List<Statement> original_statements=Statements(original);StringBuilder kept=new StringBuilder();List<string> current=new List<string>();HashSet<string> seen=new HashSet<string>();bool skip=false;
-   foreach(Statement st in original_statements){
+   if(!AppInfo.IsTextModel(model))throw new SafeException("模型名称不合法。");List<Statement> statements=Statements(original);StringBuilder kept=new StringBuilder();List<string> current=new List<string>();HashSet<string> seen=new HashSet<string>();bool skip=false;
+   foreach(Statement st in statements){
     string s=st.Clean;
     if(s.Length==0){if(!skip)kept.Append(st.Raw);continue;}
     // A table header that redefines a managed key would clash with the generated head. Existing
